@@ -16,6 +16,7 @@ namespace UsbApp
 		internal Button setSerialButton, setCourseButton, resetButton;
 		internal Label status = new Label { Dock = DockStyle.Bottom, BorderStyle = BorderStyle.Fixed3D };
 
+		// Open the board, lay out the window and read the board
 		public MainForm()
 		{
 			HIDDevice.Open(OnReport);

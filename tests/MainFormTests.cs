@@ -26,6 +26,7 @@ namespace UsbApp.Tests
 			return form;
 		}
 
+		// Close the window and put the board's name back
 		public void Dispose()
 		{
 			form.Dispose();
@@ -33,11 +34,13 @@ namespace UsbApp.Tests
 			HIDDevice.Name = boardName;
 		}
 
+		// Make bytes that differ from their neighbours
 		static byte[] Pattern(int length)
 		{
 			return Enumerable.Range(0, length).Select(i => (byte)(i * 7)).ToArray();
 		}
 
+		// Make bytes as erased memory holds them
 		static byte[] Erased(int length)
 		{
 			return Enumerable.Repeat((byte)0xff, length).ToArray();
