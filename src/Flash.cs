@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Security.Cryptography;
@@ -353,13 +354,14 @@ namespace UsbApp
 			byte[] buffer = new byte[4096];
 			byte[] serialNumberBuffer = new byte[20];
 
-			// The serial number must be at most 20 characters, or Array.Copy throws.
-			Array.Copy(Encoding.Default.GetBytes(serialNumber), 0, serialNumberBuffer, 0, serialNumber.Length);
+			// The encoded serial number must be at most 20 bytes, or Array.Copy throws.
+			Array.Copy(Encoding.Default.GetBytes(serialNumber), 0, serialNumberBuffer, 0, Encoding.Default.GetByteCount(serialNumber));
 
 			// SN_ADDRESS & 0xfffff000 = 0x000fd000. The whole sector is read and then written
-			// back, so the other settings in it are kept. The serial number sits at offset 0x18 =
-			// 24 within that sector.
-			ReadSector((uint)Flash.SPI.SN_ADDRESS & 0xfffff000, ref buffer);
+			// back, so the other settings in it are kept; a failed read throws and nothing is
+			// written. The serial number sits at offset 0x18 = 24 within that sector.
+			if (!ReadSector((uint)Flash.SPI.SN_ADDRESS & 0xfffff000, ref buffer))
+				throw new IOException("The settings sector could not be read; nothing was written");
 			Array.Copy(serialNumberBuffer, 0, buffer, 24, serialNumberBuffer.Length);
 			WriteSector((uint)Flash.SPI.SN_ADDRESS & 0xfffff000, buffer);
 		}
@@ -410,8 +412,9 @@ namespace UsbApp
 			byte[] courseVersionBytes = BitConverter.GetBytes((Int32)Convert.ToInt32(courseVesion));
 			
 			// COURSE_START is already sector-aligned. The rest of the sector is read first and
-			// preserved.
-			ReadSector((uint)Flash.SPI.COURSE_START, ref buffer);
+			// preserved; a failed read throws and nothing is written.
+			if (!ReadSector((uint)Flash.SPI.COURSE_START, ref buffer))
+				throw new IOException("The course sector could not be read; nothing was written");
 			Array.Copy(courseVersionBytes, 0, buffer, 0, courseVersionBytes.Length);
 			WriteSector((uint)Flash.SPI.COURSE_START, buffer);
 		}

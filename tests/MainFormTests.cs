@@ -66,6 +66,11 @@ namespace UsbApp.Tests
 			Encoding.ASCII.GetBytes("SN-0002".PadRight(20, '\0')).CopyTo(expected, 0x18);
 			Assert.Equal(expected, board.Read((uint)Flash.SPI.SETTINGS_ADDRESS, 4096));
 			Assert.Equal("SN-0002", form.serialNumber.Text);
+			// With the replies lost, nothing is written and the window says so
+			board.Receiver = report => { };
+			form.setSerialButton.PerformClick();
+			Assert.Equal(expected, board.Read((uint)Flash.SPI.SETTINGS_ADDRESS, 4096));
+			Assert.NotEqual("Done", form.status.Text);
 		}
 
 		[Fact]
@@ -78,6 +83,11 @@ namespace UsbApp.Tests
 			BitConverter.GetBytes(-5).CopyTo(expected, 0);
 			Assert.Equal(expected, board.Read((uint)Flash.SPI.COURSE_START, 4096));
 			Assert.Equal("-5", form.courseVersion.Text);
+			// With the replies lost, nothing is written and the window says so
+			board.Receiver = report => { };
+			form.setCourseButton.PerformClick();
+			Assert.Equal(expected, board.Read((uint)Flash.SPI.COURSE_START, 4096));
+			Assert.NotEqual("Done", form.status.Text);
 		}
 
 		[Fact]
