@@ -355,7 +355,8 @@ namespace UsbApp
 			byte[] serialNumberBuffer = new byte[20];
 
 			// The encoded serial number must be at most 20 bytes, or Array.Copy throws.
-			Array.Copy(Encoding.Default.GetBytes(serialNumber), 0, serialNumberBuffer, 0, Encoding.Default.GetByteCount(serialNumber));
+			byte[] serialNumberBytes = Encoding.Default.GetBytes(serialNumber);
+			Array.Copy(serialNumberBytes, 0, serialNumberBuffer, 0, serialNumberBytes.Length);
 
 			// SN_ADDRESS & 0xfffff000 = 0x000fd000. The whole sector is read and then written
 			// back, so the other settings in it are kept; a failed read throws and nothing is
