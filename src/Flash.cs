@@ -403,14 +403,14 @@ namespace UsbApp
 		}
 		
 		// Set course version on device
-		public static void SetCourseVersion(String courseVesion)
+		public static void SetCourseVersion(String courseVersion)
 		{
 			byte[] buffer = new byte[4096];
 			byte[] courseVersionBuffer = new byte[20];
 			
 			// Convert.ToInt32 throws if the string is not a number. No sector is touched before it
 			// succeeds.
-			byte[] courseVersionBytes = BitConverter.GetBytes((Int32)Convert.ToInt32(courseVesion));
+			byte[] courseVersionBytes = BitConverter.GetBytes((Int32)Convert.ToInt32(courseVersion));
 			
 			// COURSE_START is already sector-aligned. The rest of the sector is read first and
 			// preserved; a failed read throws and nothing is written.
