@@ -410,7 +410,7 @@ namespace UsbApp
 			
 			// Convert.ToInt32 throws if the string is not a number. No sector is touched before it
 			// succeeds.
-			byte[] courseVersionBytes = BitConverter.GetBytes((Int32)Convert.ToInt32(courseVersion));
+			byte[] courseVersionBytes = BitConverter.GetBytes(Convert.ToInt32(courseVersion));
 			
 			// COURSE_START is already sector-aligned. The rest of the sector is read first and
 			// preserved; a failed read throws and nothing is written.
@@ -451,10 +451,10 @@ namespace UsbApp
     		// Each field is a little-endian uint.
     		byte[] buffer = new byte[16];
     		
-			Array.Copy(BitConverter.GetBytes((UInt32)0xaa55aa55), 0, buffer, 0, 4); 								// Signature  	
-			Array.Copy(BitConverter.GetBytes((UInt32)checksum), 0, buffer, 4, 4); 								// Checksum for firmware image
-			Array.Copy(BitConverter.GetBytes((UInt32)size), 0, buffer, 8, 4); 									// Length of firmware image
-			Array.Copy(BitConverter.GetBytes((UInt32)0xffffffff), 0, buffer, 12, 4); 							// Version 0xffffffff means not set
+			Array.Copy(BitConverter.GetBytes(0xaa55aa55), 0, buffer, 0, 4); 								// Signature  	
+			Array.Copy(BitConverter.GetBytes(checksum), 0, buffer, 4, 4); 								// Checksum for firmware image
+			Array.Copy(BitConverter.GetBytes(size), 0, buffer, 8, 4); 									// Length of firmware image
+			Array.Copy(BitConverter.GetBytes(0xffffffff), 0, buffer, 12, 4); 							// Version 0xffffffff means not set
 
 			// 0x000bc000 + 0xff0 = 0x000bcff0, so the record fills the last 16 bytes of the sector
 			// that EraseIdentity targets.
