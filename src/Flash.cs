@@ -373,7 +373,6 @@ namespace UsbApp
 			// This returns -1 on timeout, on a mismatched reply, or on an exception. A stored
 			// value of -1 cannot be told apart from these failures.
 			int courseVersion = -1;
-			byte[] courseVersionBuffer = new byte[4];
 			
 			try
 			{
@@ -406,7 +405,6 @@ namespace UsbApp
 		public static void SetCourseVersion(String courseVersion)
 		{
 			byte[] buffer = new byte[4096];
-			byte[] courseVersionBuffer = new byte[20];
 			
 			// Convert.ToInt32 throws if the string is not a number. No sector is touched before it
 			// succeeds.
