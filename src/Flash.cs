@@ -238,7 +238,7 @@ namespace UsbApp
 			for (uint sectorAddress = 0, index = 0; sectorAddress < 0x1000; sectorAddress += MAX_PACKET_DATA_SIZE, index += MAX_PACKET_DATA_SIZE)
 			{
 				command.m_address = address + sectorAddress;
-				Array.Copy(writeData, index, command.m_data, 0, 32);
+				Array.Copy(writeData, index, command.m_data, 0, MAX_PACKET_DATA_SIZE);
 
 		        try
 		        {
